@@ -182,9 +182,10 @@ namespace BelnoLio.AddInRegistry
             bool check64bit
         )
         {
-            // If the Addins key is missing from both views this is null and the OpenSubKey call
-            // throws; the key is opened, never created.
-            using (RegistryKey key = GetRegistryKey(RegistryHive.CurrentUser, addinSubKeyValue, true, check64bit))
+            // If the Addins key is missing from both views it is created, as an Office that has
+            // not loaded an add-in yet has no per-user Addins key.
+            using (RegistryKey key = GetRegistryKey(RegistryHive.CurrentUser, addinSubKeyValue, true, check64bit)
+                ?? GetRegistryKey(RegistryHive.CurrentUser, string.Empty, true, check64bit).CreateSubKey(addinSubKeyValue))
             {
                 if (key.OpenSubKey(fennotraAddinSubKey) == null)
                 {
