@@ -95,7 +95,6 @@ namespace Update
                         if (AppName == APPLICAION)
                         {
                             AppDir = parts[1].Trim();
-                            break;
                         }
                         else if (AppName == FENNOTRA_NATIVE_APPLICAION)
                         {
