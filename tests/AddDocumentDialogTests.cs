@@ -16,7 +16,7 @@ namespace BelnoLio.Tests
                 var file = s.WriteFile(Path.Combine("docs", "report (v1)~!*._x.docx"));
                 var folder = Directory.CreateDirectory(Path.Combine(s.Dir, "docs", "my folder")).FullName;
 
-                s.Run("BelnoLio.Window.ContextMenu.exe", null, file, s.Dir + @"\docs\my folder");
+                s.Run("BelnoLio.Window.ContextMenu.exe", file, s.Dir + @"\docs\my folder");
 
                 var log = s.BrowserLog("dialog:");
                 Assert.Contains("--url=file:///" + Path.Combine(s.AppDir, "AddDocumentDialog", "index.html").Replace(" ", "%20")
@@ -35,8 +35,8 @@ namespace BelnoLio.Tests
                 var browser = s.InstallBrowser();
                 s.WriteCfg("BelnoLio=" + s.AppDir, "FennotraBrowser=" + browser);
 
-                Assert.Contains("Not a valid file or directory path", s.Run("BelnoLio.Window.ContextMenu.exe", null, Path.Combine(s.Dir, "gone.docx")));
-                Assert.Equal("", s.Run("BelnoLio.Window.ContextMenu.exe", null));
+                Assert.Contains("Not a valid file or directory path", s.Run("BelnoLio.Window.ContextMenu.exe", Path.Combine(s.Dir, "gone.docx")));
+                Assert.Equal("", s.Run("BelnoLio.Window.ContextMenu.exe"));
                 Assert.False(File.Exists(Path.Combine(browser, "FennotraBrowser.log")));
             }
         }

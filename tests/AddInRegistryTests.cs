@@ -22,7 +22,7 @@ namespace BelnoLio.Tests
                 s.SetValue(false, AppPaths + "excel.exe", "", @"C:\Office\EXCEL.EXE");
                 var shortcut = Path.Combine(s.Dir, "Fennotra Documents.lnk");
 
-                s.Run("BelnoLio.AddInRegistry.exe", s.Dir, "-i");
+                s.Run("BelnoLio.AddInRegistry.exe", "-i");
 
                 foreach (var app in new[] { "Word", "Excel" })
                 {
@@ -37,7 +37,7 @@ namespace BelnoLio.Tests
                 // Mono has no Send To folder: the marker holds its empty path.
                 Assert.Equal(Environment.GetFolderPath(Environment.SpecialFolder.SendTo), File.ReadAllText(Sandbox.SendToMarker).Trim());
 
-                s.Run("BelnoLio.AddInRegistry.exe", s.Dir, "-u");
+                s.Run("BelnoLio.AddInRegistry.exe", "-u");
 
                 Assert.False(s.KeyExists(false, AddInKey("Word")));
                 Assert.False(s.KeyExists(false, AddInKey("Excel")));
@@ -53,8 +53,8 @@ namespace BelnoLio.Tests
             {
                 s.WriteCfg("FennotraBrowser=/opt/fennotra");
 
-                Assert.Contains("-i: Add registry entries.", s.Run("BelnoLio.AddInRegistry.exe", s.Dir, "-x"));
-                Assert.Contains("Fennotra Documents is not installed", s.Run("BelnoLio.AddInRegistry.exe", s.Dir, "-i"));
+                Assert.Contains("-i: Add registry entries.", s.Run("BelnoLio.AddInRegistry.exe", "-x"));
+                Assert.Contains("Fennotra Documents is not installed", s.Run("BelnoLio.AddInRegistry.exe", "-i"));
                 Assert.False(s.KeyExists(false, Office));
             }
         }

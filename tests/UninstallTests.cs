@@ -30,7 +30,7 @@ namespace BelnoLio.Tests
                 s.SetValue(true, EnvironmentKey, "BelnoLioPath", Path.Combine(s.AppDir, "BelnoLio.FennotraApp"));
                 s.SetValue(true, EnvironmentKey, "Path", "/usr/bin");
 
-                s.Run("Uninstall.exe", null);
+                s.Run("Uninstall.exe");
 
                 Assert.Equal(new[] { "Logs" }, Directory.GetFileSystemEntries(s.AppDir).Select(Path.GetFileName));
                 Assert.False(s.KeyExists(true, UninstallKey + "{1}"));
@@ -68,7 +68,7 @@ namespace BelnoLio.Tests
                 s.WriteFile(Path.Combine(s.AppDir, "Logs", "old.log"));
                 s.WriteCfg("BelnoLio=" + s.AppDir);
 
-                s.Run("Uninstall.exe", null, restarted ? new[] { "/clear_tmp", tmp, "/restart" } : new[] { "/clear_tmp", tmp });
+                s.Run("Uninstall.exe", restarted ? new[] { "/clear_tmp", tmp, "/restart" } : new[] { "/clear_tmp", tmp });
                 System.Threading.Thread.Sleep(500);
 
                 Assert.False(Directory.Exists(tmp));
