@@ -19,6 +19,7 @@ namespace FennotraBrowser
         const string DialogRoute = "#/add-document-dialog/";
         const int IdleMilliseconds = 30 * 1000;
 
+        static readonly int ProcessId = Process.GetCurrentProcess().Id;
         static string _logFile;
 
         static void Main(string[] args)
@@ -29,7 +30,7 @@ namespace FennotraBrowser
 
             var page = url.Split('#')[0].Split('/');
             var pageFolder = page.Length > 1 ? Uri.UnescapeDataString(page[page.Length - 2]) : string.Empty;
-            var pipeName = $"FennotraBrowser_{pageFolder}_{app}_{Process.GetCurrentProcess().Id}";
+            var pipeName = $"FennotraBrowser_{pageFolder}_{app}_{ProcessId}";
             var pipeFile = PipeFolder + pipeName;
 
             using (var server = new NamedPipeServerStream(pipeName, PipeDirection.In))
@@ -92,7 +93,7 @@ namespace FennotraBrowser
 
         static void Log(string text)
         {
-            File.AppendAllText(_logFile, $"{DateTime.Now:yyyy-MM-dd HH:mm:ss} [{Process.GetCurrentProcess().Id}] {text}{Environment.NewLine}");
+            File.AppendAllText(_logFile, $"{DateTime.Now:yyyy-MM-dd HH:mm:ss} [{ProcessId}] {text}{Environment.NewLine}");
         }
     }
 }
