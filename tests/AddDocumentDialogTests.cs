@@ -99,11 +99,11 @@ namespace BelnoLio.Tests
             {
                 s.WriteCfg("BelnoLio=/opt/cfg/BelnoLio", "FennotraBrowser=/opt/cfg/browser");
                 using (new Variables("BelnoLioPath", "\"" + Path.Combine(s.AppDir, "BelnoLio.FennotraApp") + "\""))
-                using (new Variables("FennotraBrowserPath", Path.Combine(s.Dir, "browser", "FennotraBrowser.exe")))
+                using (new Variables("FennotraBrowserPath", Path.Combine(s.BrowserDir, "FennotraBrowser.exe")))
                 {
                     Assert.Equal(s.AppDir, JDAddinHelper.GetBelnoLioApplicationPath());
                     Assert.Equal(Path.Combine(s.AppDir, "AddDocumentDialog", "index.html"), JDAddinHelper.GetFennotraAddDocumentApplicationPath());
-                    Assert.Equal(Path.Combine(s.Dir, "browser", "FennotraBrowser.exe"), JDAddinHelper.GetFennotraBrowserPath());
+                    Assert.Equal(Path.Combine(s.BrowserDir, "FennotraBrowser.exe"), JDAddinHelper.GetFennotraBrowserPath());
                 }
 
                 s.WriteCfg("BelnoLio=" + s.AppDir);
