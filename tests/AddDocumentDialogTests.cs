@@ -53,6 +53,9 @@ namespace BelnoLio.Tests
                 helper.SendFileToAddDocument("https://x-my.sharepoint.com/personal/u/Documents/a/b%20c.docx");
                 Assert.Contains("dialog: {\"filePaths\":[\"" + s.Dir + "/OneDrive/a/b c.docx\"]", s.BrowserLog("b c.docx"));
 
+                helper.SendFileToAddDocument("https://x.sharepoint.com/sites/Team/Shared%20Documents/General/Budget.xlsx");
+                Assert.Contains("dialog: {\"filePaths\":[\"" + s.Dir + "/OneDrive/General/Budget.xlsx\"]", s.BrowserLog("Budget.xlsx"));
+
                 // The library's name is the last segment: "personal/<user>" is skipped instead.
                 helper.SendFileToAddDocument("https://x-my.sharepoint.com/personal/u/Documents");
                 Assert.Contains("dialog: {\"filePaths\":[\"" + s.Dir + "/OneDrive/Documents\"]", s.BrowserLog("OneDrive/Documents"));

@@ -248,7 +248,7 @@ namespace BelnoLio.AddIn.Helper
 
                         // The path after the first known library segment becomes the relative
                         // path. For example, /personal/u/Documents/a/b.docx gives a\b.docx.
-                        int rootIndex = Array.FindIndex(segments, s => knownLibraries.Contains(s, StringComparer.OrdinalIgnoreCase));
+                        int rootIndex = Array.FindIndex(segments, s => knownLibraries.Contains(Uri.UnescapeDataString(s), StringComparer.OrdinalIgnoreCase));
 
                         string relativePath = "";
 
