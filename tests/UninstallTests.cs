@@ -30,7 +30,7 @@ namespace BelnoLio.Tests
                 s.SetValue(true, EnvironmentKey, "BelnoLioPath", Path.Combine(s.AppDir, "BelnoLio.FennotraApp"));
                 s.SetValue(true, EnvironmentKey, "Path", "/usr/bin");
 
-                s.Run("Uninstall.exe");
+                Assert.Equal("", s.Run("Uninstall.exe"));
 
                 Assert.Equal(new[] { "Logs" }, Directory.GetFileSystemEntries(s.AppDir).Select(Path.GetFileName));
                 Assert.False(s.KeyExists(true, UninstallKey + "{1}"));
