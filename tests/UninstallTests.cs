@@ -44,6 +44,12 @@ namespace BelnoLio.Tests
                 Assert.Contains("Delete Files in [" + s.AppDir + "]", log);
                 Assert.Contains("RemoveRegistryEntries", log);
                 Assert.EndsWith("Remove Environment Variable [BelnoLioPath]", log.TrimEnd());
+
+                // Without the BelnoLio line there is no folder to log in: the entries still go.
+                s.SetValue(true, UninstallKey + "{1}", "DisplayName", "Fennotra Document");
+                Assert.Equal("", s.Run("Uninstall.exe"));
+                Assert.False(s.KeyExists(true, UninstallKey + "{1}"));
+                Assert.Equal(new[] { "FennotraBrowser=/opt/fennotra" }, File.ReadAllLines(Sandbox.AppCfg));
             }
         }
 
@@ -61,6 +67,7 @@ namespace BelnoLio.Tests
                 s.WriteFile(Path.Combine(s.AppDir, "AddIns", "old.vsto"));
                 s.WriteFile(Path.Combine(s.AppDir, "stale.dll"));
                 s.WriteFile(Path.Combine(s.AppDir, "keep.dll"));
+                var shortcuts = new[] { "Fennotra Document.lnk", "Fennotra Documents.lnk" }.Select(n => s.WriteFile(Path.Combine(s.AppDir, n))).ToArray();
                 var update = s.WriteFile(Path.Combine(s.AppDir, "Update.exe"), "#!/bin/sh\necho \"$@\" >> \"$(dirname \"$0\")/update.args\"\n");
                 System.Diagnostics.Process.Start("chmod", "+x \"" + update + "\"").WaitForExit();
                 s.WriteFile(Path.Combine(s.AppDir, "_repofiles.list"),
@@ -77,6 +84,7 @@ namespace BelnoLio.Tests
                 Assert.False(File.Exists(Path.Combine(s.AppDir, "AddIns", "old.vsto")));
                 Assert.False(File.Exists(Path.Combine(s.AppDir, "stale.dll")));
                 Assert.True(File.Exists(Path.Combine(s.AppDir, "keep.dll")));
+                Assert.All(shortcuts, shortcut => Assert.True(File.Exists(shortcut)));
                 var args = Path.Combine(s.AppDir, "update.args");
                 if (restarted)
                 {

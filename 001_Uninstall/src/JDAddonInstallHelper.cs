@@ -114,7 +114,7 @@ namespace Uninstall
             //Add Send To Context Menu Shortcut 
             if (File.Exists(targetPath) && !string.IsNullOrEmpty(sendToFolderPath))
             {
-                CreateAppShortcut(JONASAPP, sendToFolderPath, targetPath, targetPath);
+                CreateAppShortcut(JONASAPP, sendToFolderPath, targetPath, Path.GetDirectoryName(targetPath));
             }
 
 
@@ -180,7 +180,7 @@ namespace Uninstall
                 {
                     if (key != null)
                     {
-                        installDir = key.GetValue(string.Empty).ToString();
+                        installDir = key.GetValue(string.Empty)?.ToString();
                     }
                 }
 
@@ -190,7 +190,7 @@ namespace Uninstall
                     {
                         if (key != null)
                         {
-                            installDir = key.GetValue(string.Empty).ToString();
+                            installDir = key.GetValue(string.Empty)?.ToString();
                         }
                     }
                 }
@@ -226,6 +226,7 @@ namespace Uninstall
                 if (topNode != null)
                 {                  
                     addInKey = topNode.CreateSubKey(addinSubKeyValue);
+                    topNode.Dispose();
                 }
                 
             }
@@ -243,6 +244,7 @@ namespace Uninstall
                         _subKey.SetValue("LoadBehavior", 3, RegistryValueKind.DWord);
                         _subKey.SetValue("Manifest", manifestFilePath, RegistryValueKind.String);
                         isSubKeyCreated = true;
+                        _subKey.Dispose();
                     }
 
                 }
@@ -323,7 +325,8 @@ namespace Uninstall
             }
             else
             {
-                return applicationIniPath.Contains("(x86)");
+                // a 32-bit Office lives under "Program Files (x86)"
+                return !string.IsNullOrEmpty(applicationPath) && !applicationPath.Contains("(x86)");
             }
         }
 
@@ -362,11 +365,11 @@ namespace Uninstall
             }
             catch (FileNotFoundException fnfex)
             {
-                throw;
+                return null;
             }
             catch (DirectoryNotFoundException dnfex)
             {
-                throw;
+                return null;
             }
             catch (Exception ex)
             {

@@ -33,7 +33,7 @@ namespace Uninstall
             string lParam // long pointer
             );
 
-        private static LoggerUtility _loggerUtility { get; set; }
+        private static LoggerUtility _loggerUtility { get; set; } = new LoggerUtility(null, "uninstaller");
 
 
         static void Main(string[] args)
@@ -118,7 +118,8 @@ namespace Uninstall
                             }
                             catch (Exception ex)
                             {
-
+                                _loggerUtility.Log(ex.Message);
+                                _loggerUtility.Log(ex.StackTrace);
                             }
                         }
                         //Files
@@ -137,6 +138,8 @@ namespace Uninstall
                             }
                             catch (Exception ex)
                             {
+                                _loggerUtility.Log(ex.Message);
+                                _loggerUtility.Log(ex.StackTrace);
                             }
                         }
                     }
@@ -144,8 +147,8 @@ namespace Uninstall
                     try
                     {
                         GrantDirAccess(appDir, FileSystemRights.ReadAndExecute);
-                        GrantDirAccess(Path.Combine(appDir, "Logs"), FileSystemRights.FullControl);
-                        GrantFileAccess(Path.Combine(appDir, $"{APPLICAION}.FennotraApp"), FileSystemRights.FullControl);
+                        GrantDirAccess(Path.Combine(appDir, "Logs"), FileSystemRights.Modify);
+                        GrantFileAccess(Path.Combine(appDir, $"{APPLICAION}.FennotraApp"), FileSystemRights.Modify);
                     }
                     catch (Exception ex)
                     {
@@ -164,8 +167,7 @@ namespace Uninstall
                     {
                     }
 
-                    DeleteRepoFiles(appDir, startMenuShortCutFilePath);
-                    DeleteRepoFiles(appDir, startMenuShortCutFilepath);
+                    DeleteRepoFiles(appDir, startMenuShortCutFilePath, startMenuShortCutFilepath);
                     if (args.Length > 2 && args[2] == "/restart")
                     {
                         _loggerUtility.Log("Updater has been restarted");
@@ -389,13 +391,14 @@ namespace Uninstall
 
                 var applicationLines = appInfo.Select(p1 => p1.Key + "=" + p1.Value)
                  .OrderBy(p => p).ToList();
-                File.WriteAllLines(appCfgPath, applicationLines);
+                if (File.Exists(appCfgPath))
+                    File.WriteAllLines(appCfgPath, applicationLines);
             }
 
             
 
         }
-        public static void DeleteRepoFiles(string appDir,string filePath)
+        public static void DeleteRepoFiles(string appDir,params string[] filePaths)
         {
             try
             {
@@ -403,7 +406,7 @@ namespace Uninstall
                 if (File.Exists(listPath))
                 {
                     List<string> filesToKeep = File.ReadAllLines(listPath).ToList();
-                    filesToKeep.AddRange(new[] { "7zDec.exe", "_repository.list", filePath });
+                    filesToKeep.AddRange(new[] { "7zDec.exe", "_repository.list" }.Concat(filePaths));
                     List<string> filesToDelete = new List<string>();
                     foreach (var pathf in Directory.GetFiles(appDir, "*.*", SearchOption.AllDirectories))
                     {
@@ -456,7 +459,7 @@ namespace Uninstall
             var dSecurity = dInfo.GetAccessControl();
 
             dSecurity.AddAccessRule(new FileSystemAccessRule(
-                                        new SecurityIdentifier(WellKnownSidType.WorldSid, null),
+                                        new SecurityIdentifier(WellKnownSidType.BuiltinUsersSid, null),
                                         fsr,
                                         InheritanceFlags.ContainerInherit | InheritanceFlags.ObjectInherit,
                                         PropagationFlags.NoPropagateInherit,
@@ -486,7 +489,7 @@ namespace Uninstall
             var dSecurity = dInfo.GetAccessControl();
 
             dSecurity.AddAccessRule(new FileSystemAccessRule(
-                                        new SecurityIdentifier(WellKnownSidType.WorldSid, null),
+                                        new SecurityIdentifier(WellKnownSidType.BuiltinUsersSid, null),
                                         fsr,
                                         AccessControlType.Allow));
 

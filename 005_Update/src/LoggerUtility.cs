@@ -9,7 +9,8 @@ namespace Update
 
         public LoggerUtility(string installationFolder, string fileName)
         {
-            _logFile = Path.Combine(installationFolder, "Logs", DateTime.Now.Date.ToString("yyyyMMdd") + "." + fileName + ".log");
+            // Without an installation folder there is no Logs folder: Log then writes nothing.
+            _logFile = string.IsNullOrEmpty(installationFolder) ? null : Path.Combine(installationFolder, "Logs", DateTime.Now.Date.ToString("yyyyMMdd") + "." + fileName + ".log");
         }
 
         public void Log(string txt)
