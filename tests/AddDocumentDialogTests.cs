@@ -113,6 +113,11 @@ namespace BelnoLio.Tests
                 Assert.False(JDAddinHelper.IsFennotraBrowserInstalled());
                 var error = Assert.Throws<ApplicationException>(() => new JDAddinHelper().SendFileToAddDocument(s.WriteFile("a.docx")));
                 Assert.Equal("Fennotra Browser is not installed", error.Message);
+
+                File.Delete(Sandbox.AppCfg);
+                Assert.False(JDAddinHelper.IsFennotraBrowserInstalled());
+                error = Assert.Throws<ApplicationException>(() => new JDAddinHelper().SendFileToAddDocument(s.WriteFile("a.docx")));
+                Assert.Equal("Fennotra Documents is not installed", error.Message);
             }
         }
 

@@ -115,17 +115,19 @@ namespace BelnoLio.AddIn.Helper
         /// </summary>
         public static bool DisplayUrlInFennotraBrowser(string fennotraBrowserPath, string appUrl)
         {
-            var process = Process.Start(fennotraBrowserPath, $" --url={appUrl}" + " --width 600 --height 640  --app=BelnoLio");
-            if (process != null && !process.HasExited)
+            using (var process = Process.Start(fennotraBrowserPath, $" --url={appUrl}" + " --width 600 --height 640  --app=BelnoLio"))
             {
-                return true;
+                if (process != null && !process.HasExited)
+                {
+                    return true;
+                }
             }
             return false;
         }
 
         /// <summary>
-        /// Any read failure, including a missing file or folder, propagates to the caller rather
-        /// than being returned as null.
+        /// A missing file or folder is returned as null, which callers take as not installed; any
+        /// other read failure propagates to the caller.
         /// </summary>
         private static IList<string> GetFennotraApplicationsPathInfo()
         {
@@ -138,11 +140,11 @@ namespace BelnoLio.AddIn.Helper
             }
             catch (FileNotFoundException)
             {
-                throw;
+                return null;
             }
             catch (DirectoryNotFoundException)
             {
-                throw;
+                return null;
             }
             catch (Exception)
             {

@@ -31,10 +31,9 @@ namespace BelnoLio.AddIn.Helper
 
 
         /// <summary>
-        /// Lowercase hh is the 12-hour clock, so times in the morning and afternoon can produce the
-        /// same name.
+        /// Uppercase HH is the 24-hour clock, so a morning and an afternoon time give different names.
         /// </summary>
-        public const string Email_Name_DateFormat = "yyyyMMddhhmmss";
+        public const string Email_Name_DateFormat = "yyyyMMddHHmmss";
         public const string Email_Extension = "msg";
 
 
