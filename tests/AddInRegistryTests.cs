@@ -34,6 +34,7 @@ namespace BelnoLio.Tests
                 }
                 Assert.False(s.KeyExists(false, Office + "Outlook"));
                 Assert.Contains("TargetPath=" + contextMenu, File.ReadAllLines(shortcut));
+                Assert.Contains("WorkingDirectory=" + Path.GetDirectoryName(contextMenu), File.ReadAllLines(shortcut));
                 // Mono has no Send To folder: the marker holds its empty path.
                 Assert.Equal(Environment.GetFolderPath(Environment.SpecialFolder.SendTo), File.ReadAllText(Sandbox.SendToMarker).Trim());
 

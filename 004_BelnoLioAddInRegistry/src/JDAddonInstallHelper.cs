@@ -129,9 +129,8 @@ namespace BelnoLio.AddInRegistry
                 {
                     if (key != null)
                     {
-                        // ToString on a missing default value throws NullReferenceException, which
-                        // goes up to the caller.
-                        appActivationKey = key.GetValue(string.Empty).ToString();
+                        // A key without a default value gives null, and the machine hive is tried.
+                        appActivationKey = key.GetValue(string.Empty)?.ToString();
                     }
                 }
 
@@ -141,7 +140,7 @@ namespace BelnoLio.AddInRegistry
                     {
                         if (key != null)
                         {
-                            appActivationKey = key.GetValue(string.Empty).ToString();
+                            appActivationKey = key.GetValue(string.Empty)?.ToString();
                         }
                     }
                 }
@@ -189,7 +188,6 @@ namespace BelnoLio.AddInRegistry
             {
                 if (key.OpenSubKey(fennotraAddinSubKey) == null)
                 {
-                    // This subkey handle is never disposed; it is released when the process ends.
                     RegistryKey pathKey = key.CreateSubKey(fennotraAddinSubKey, RegistryKeyPermissionCheck.ReadWriteSubTree);
 
                     if (pathKey != null)
@@ -220,6 +218,7 @@ namespace BelnoLio.AddInRegistry
                             manifestFilePath,
                             RegistryValueKind.String
                         );
+                        pathKey.Dispose();
                         return true;
                     }
                 }
@@ -282,8 +281,7 @@ namespace BelnoLio.AddInRegistry
 
         /// <summary>
         /// The Click-to-Run Platform value wins: anything other than "x86" counts as 64-bit.
-        /// Without that value, the guess is based only on whether the product path contains
-        /// "(x86)".
+        /// Without that value, an Office application whose path contains "(x86)" is 32-bit.
         /// </summary>
         protected static bool IsOfficeApplication64bit(string applicationPath)
         {
@@ -291,13 +289,10 @@ namespace BelnoLio.AddInRegistry
 
             if (!String.IsNullOrEmpty(officePlatform))
             {
-                // The path argument is not used here.
                 return officePlatform == "x86" ? false : true;
             }
 
-            string belnoLioPath = GetBelnoLioInstalledPath();
-
-            return (!string.IsNullOrEmpty(belnoLioPath) && belnoLioPath.Contains("(x86)"));
+            return (!string.IsNullOrEmpty(applicationPath) && !applicationPath.Contains("(x86)"));
         }
 
         protected static string GetOfficeApplicationPlatform()
@@ -401,7 +396,7 @@ namespace BelnoLio.AddInRegistry
             if (File.Exists(exeFilePath))
             {
                 //create the shortcut file
-                CreateAppShortcut(BelnoLioAppName, sendToPath, exeFilePath, exeFilePath);
+                CreateAppShortcut(BelnoLioAppName, sendToPath, exeFilePath, Path.GetDirectoryName(exeFilePath));
                 Console.WriteLine($"Created shortcuts SendTo - Path : {sendToPath}");
 
                 try

@@ -42,9 +42,10 @@ namespace BelnoLio.AddInRegistry
             }
             catch (Exception ex)
             {
-                // Only the message is printed and the process still exits with code 0, so a failed
-                // run is not reported through the exit code.
+                // The message is printed and the process exits with code 1, so a failed run is
+                // reported through the exit code.
                 log(ex.Message);
+                Environment.ExitCode = 1;
             }
         }
 
