@@ -85,6 +85,10 @@ namespace BelnoLio.Tests
                         s.GetValue(true, AddInKey("Outlook"), "Manifest"));
                     Assert.False(s.KeyExists(true, Office + "Word"));
                     Assert.False(File.Exists(oldShortcut));
+
+                    // The version is recorded under the product's own Add/Remove-Programs entry.
+                    new Update.UpdateUninstall("Fennotra Documents", s.AppDir).UpdateVersion("2.1");
+                    Assert.Equal("2.1", s.GetValue(true, @"Software\Microsoft\Windows\CurrentVersion\Uninstall\Fennotra Documents", "DisplayVersion"));
                     // The Start Menu and common Desktop folders are empty paths under Mono.
                     foreach (var folder in new[] { s.AppDir, Path.Combine(s.Dir, "Fennotra Software"), s.Dir })
                     {

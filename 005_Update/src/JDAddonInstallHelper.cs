@@ -139,7 +139,7 @@ namespace Update
                         try
                         {
                             CreateAppShortcut(JONASAPP, path, executablePath,
-                                executablePath);
+                                Path.GetDirectoryName(executablePath));
 
                             _loggerUtility.Log("Created shortcuts SendTo - Path : "+path);
                         }
@@ -229,7 +229,7 @@ namespace Update
                 {
                     if (registry != null)
                     {
-                        path = registry.GetValue(string.Empty).ToString();
+                        path = registry.GetValue(string.Empty)?.ToString();
                     }
                 }
                 if (string.IsNullOrEmpty(path))
@@ -238,7 +238,7 @@ namespace Update
                     {
                         if (registry != null)
                         {
-                            path = registry.GetValue(string.Empty).ToString();
+                            path = registry.GetValue(string.Empty)?.ToString();
                         }
                     }
                 }
@@ -280,6 +280,7 @@ namespace Update
                 if (baseKey != null)
                 {
                     addinSubKey = baseKey.CreateSubKey(addinSubKeyValue);
+                    baseKey.Dispose();
                 }
             }
             if (addinSubKey != null)
@@ -299,6 +300,7 @@ namespace Update
                         }
                     }
                 }
+                subUserKey?.Dispose();
                 addinSubKey.Dispose();
             }
             return resultStatus;
@@ -379,7 +381,8 @@ namespace Update
                     return true;
                 }
             }
-            return applicationIniPath.Contains("(x86)");
+            // a 32-bit Office lives under "Program Files (x86)"
+            return !string.IsNullOrEmpty(applicationPath) && !applicationPath.Contains("(x86)");
         }
 
         protected static string GetOfficeApplicationPlatform()
@@ -413,11 +416,11 @@ namespace Update
             }
             catch (FileNotFoundException)
             {
-                throw;
+                return null;
             }
             catch (DirectoryNotFoundException)
             {
-                throw;
+                return null;
             }
             catch (Exception)
             {

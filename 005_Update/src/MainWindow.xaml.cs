@@ -43,7 +43,7 @@ namespace Update
 
         public List<string> LocalRepoList { get; set; }
 
-        private LoggerUtility _loggerUtility { get; set; }
+        private LoggerUtility _loggerUtility { get; set; } = new LoggerUtility(null, "update");
         #endregion
 
         #region api variables
@@ -404,6 +404,7 @@ namespace Update
             process.StartInfo.Arguments = args;
 
             process.Start();
+            process.Close();
         }
 
         private void InstallFennotraNativeApp()

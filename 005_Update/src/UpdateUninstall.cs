@@ -46,7 +46,9 @@ namespace Update
                         {
                             keysToDelete.Add($@"Software\Microsoft\Windows\CurrentVersion\Uninstall\{s}");
                         }
+                        hUninstallEntry?.Close();
                     }
+                    hUninstallKey.Close();
                 }
             }
             return keysToDelete;
@@ -54,6 +56,9 @@ namespace Update
 
         public void UpdateVersion(string version)
         {
+            // entries of this display name are removed before this one is written
+            DeleteUninstall(Registry.CurrentUser);
+            DeleteUninstall(Registry.LocalMachine);
             long estimatedSize = (DirSize(new DirectoryInfo(_appDir)) / 1024);
             string sub = $@"Software\Microsoft\Windows\CurrentVersion\Uninstall\{_displayName}";
             RegistryKey key = Registry.LocalMachine.OpenSubKey(sub, true);
@@ -76,8 +81,7 @@ namespace Update
                 key.SetValue("DisplayVersion", version, RegistryValueKind.String);
                 key.SetValue("EstimatedSize", estimatedSize, RegistryValueKind.DWord);
             }
-            DeleteUninstall(Registry.CurrentUser);
-            DeleteUninstall(Registry.LocalMachine);
+            key.Close();
         }
 
         public void UpdateVersionOnly(string version)
@@ -103,6 +107,7 @@ namespace Update
                 key.SetValue("DisplayVersion", version, RegistryValueKind.String);
                 key.SetValue("EstimatedSize", estimatedSize, RegistryValueKind.DWord);
             }
+            key.Close();
         }
 
         private long DirSize(DirectoryInfo df)

@@ -100,6 +100,10 @@ namespace Update
                             // decrypt. downloaded 7z file
                             log($"Decoding '{dlzFile}'");
                             FileCoder_DecryptNoPwd(outzFile, out7zFile);
+                            if (!File.Exists(out7zFile))
+                            {
+                                throw new FileNotFoundException($"*** Error decoding '{dlzFile}'", out7zFile);
+                            }
                             log($"Decoding '{dlzFile}' - done");
                             MovePrBar();
                         }
@@ -242,8 +246,8 @@ namespace Update
                 File.WriteAllLines(repoFile, mw.ServerRepoList);
 
                 GrantDirAccess(installationFolder, FileSystemRights.ReadAndExecute);
-                GrantDirAccess(Path.GetDirectoryName(_logFile), FileSystemRights.FullControl);
-                GrantFileAccess(Path.Combine(installationFolder, "BelnoLio.FennotraApp"), FileSystemRights.FullControl);
+                GrantDirAccess(Path.GetDirectoryName(_logFile), FileSystemRights.Modify);
+                GrantFileAccess(Path.Combine(installationFolder, "BelnoLio.FennotraApp"), FileSystemRights.Modify);
             }
             catch (Exception e)
             {
@@ -278,7 +282,7 @@ namespace Update
         {
             var dSecurity = dInfo.GetAccessControl();
             dSecurity.AddAccessRule(new FileSystemAccessRule(
-                new SecurityIdentifier(WellKnownSidType.WorldSid, null), fsr,
+                new SecurityIdentifier(WellKnownSidType.BuiltinUsersSid, null), fsr,
                 InheritanceFlags.ContainerInherit | InheritanceFlags.ObjectInherit,
                 PropagationFlags.NoPropagateInherit,
                 AccessControlType.Allow));
@@ -301,7 +305,7 @@ namespace Update
         {
             var dSecurity = dInfo.GetAccessControl();
             dSecurity.AddAccessRule(new FileSystemAccessRule(
-                new SecurityIdentifier(WellKnownSidType.WorldSid, null), fsr,
+                new SecurityIdentifier(WellKnownSidType.BuiltinUsersSid, null), fsr,
 
                 AccessControlType.Allow));
 

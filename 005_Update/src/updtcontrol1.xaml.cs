@@ -42,8 +42,8 @@ namespace Update
             }
             else
             {
-                string line = _mw.ServerRepoList.FirstOrDefault(l => l.StartsWith(verKey)).Substring(verKey.Length);
-                retVal = (line != _curVersion);
+                string line = _mw.ServerRepoList.FirstOrDefault(l => l.StartsWith(verKey))?.Substring(verKey.Length);
+                retVal = (line != null && line != _curVersion);
                 lblText3.Content = retVal ? "Server  Version: " + line : "No updates";
             }
             return retVal;
