@@ -518,6 +518,7 @@ namespace Uninstall
             pcmd.StartInfo.WorkingDirectory = workingDir;
             pcmd.StartInfo.Arguments = args;
             pcmd.Start();
+            pcmd.Close();
         }
     }
 }
