@@ -57,8 +57,7 @@ namespace Update
         public void UpdateVersion(string version)
         {
             // entries of this display name are removed before this one is written
-            DeleteUninstall(Registry.CurrentUser);
-            DeleteUninstall(Registry.LocalMachine);
+            DeleteAllUninstalls();
             long estimatedSize = (DirSize(new DirectoryInfo(_appDir)) / 1024);
             string sub = $@"Software\Microsoft\Windows\CurrentVersion\Uninstall\{_displayName}";
             RegistryKey key = Registry.LocalMachine.OpenSubKey(sub, true);
