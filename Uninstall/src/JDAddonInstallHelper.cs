@@ -43,7 +43,7 @@ namespace Uninstall
                     CreateKey(officeApp.ToString(), fennotraAddonInstallPath, is64BitApp);
                 }
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 throw;
             }
@@ -77,7 +77,7 @@ namespace Uninstall
                     RemoveKey(officeApp.ToString(), is64BitApp);
                 }
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 throw;
             }
@@ -106,10 +106,9 @@ namespace Uninstall
 
             string sendToFolderPath = Environment.GetFolderPath(Environment.SpecialFolder.SendTo);
             //send to shortcut target path
-            string jdAddinInFolder = BelnoLioAddonDirectory;
-            string jdinWindowFolder = "Window";
-            string jdContextMenuDLLName = "BelnoLio.Window.ContextMenu.exe";
-            string targetPath = System.IO.Path.Combine(installationFolder, jdAddinInFolder, jdinWindowFolder, jdContextMenuDLLName);
+            string windowFolder = "Window";
+            string jdContextMenuExeName = "BelnoLio.Window.ContextMenu.exe";
+            string targetPath = System.IO.Path.Combine(installationFolder, BelnoLioAddonDirectory, windowFolder, jdContextMenuExeName);
 
             //Add Send To Context Menu Shortcut 
             if (File.Exists(targetPath) && !string.IsNullOrEmpty(sendToFolderPath))
@@ -195,7 +194,7 @@ namespace Uninstall
                     }
                 }
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 throw;
             }
@@ -363,15 +362,15 @@ namespace Uninstall
             {
                 allAppPaths = File.ReadAllLines(appSaveLocation).ToList();
             }
-            catch (FileNotFoundException fnfex)
+            catch (FileNotFoundException)
             {
                 return null;
             }
-            catch (DirectoryNotFoundException dnfex)
+            catch (DirectoryNotFoundException)
             {
                 return null;
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 throw;
             }

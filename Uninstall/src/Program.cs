@@ -48,15 +48,12 @@ namespace Uninstall
 
             if (File.Exists(appCfgPath))
             {
-                if (File.Exists(appCfgPath))
+                foreach (var line in File.ReadAllLines(appCfgPath))
                 {
-                    foreach (var appli in File.ReadAllLines(appCfgPath))
+                    var keyValue = line.Split(new[] { '=' }, 2);
+                    if (keyValue.Count() > 1)
                     {
-                        var keyValue = appli.Split(new[] { '=' }, 2);
-                        if (keyValue.Count() > 1)
-                        {
-                            appInfo[keyValue[0].Trim()] = keyValue[1].Trim();
-                        }
+                        appInfo[keyValue[0].Trim()] = keyValue[1].Trim();
                     }
                 }
 
@@ -74,8 +71,8 @@ namespace Uninstall
             }
             }
            
-            var startMenuShortCutFilePath = "Fennotra Document.lnk";
-            var startMenuShortCutFilepath = "Fennotra Documents.lnk";
+            var oldShortcutFileName = "Fennotra Document.lnk";
+            var newShortcutFileName = "Fennotra Documents.lnk";
 
 
             if (args != null && args.Length > 1 && args[0]== "/clear_tmp" )
@@ -150,7 +147,7 @@ namespace Uninstall
                         GrantDirAccess(Path.Combine(appDir, "Logs"), FileSystemRights.Modify);
                         GrantFileAccess(Path.Combine(appDir, $"{APPLICAION}.FennotraApp"), FileSystemRights.Modify);
                     }
-                    catch (Exception ex)
+                    catch (Exception)
                     {
                     }
                     //copy ends
@@ -163,11 +160,11 @@ namespace Uninstall
                             Directory.Delete(extPackageDir, true);
                         }
                     }
-                    catch (Exception ex)
+                    catch (Exception)
                     {
                     }
 
-                    DeleteRepoFiles(appDir, startMenuShortCutFilePath, startMenuShortCutFilepath);
+                    DeleteRepoFiles(appDir, oldShortcutFileName, newShortcutFileName);
                     if (args.Length > 2 && args[2] == "/restart")
                     {
                         _loggerUtility.Log("Updater has been restarted");
@@ -256,16 +253,16 @@ namespace Uninstall
                         {
                             _loggerUtility.Log("Remove StartMenu Shortcut");
                             var allUserStartMenuPath = Environment.GetFolderPath(Environment.SpecialFolder.CommonPrograms);
-                            var shortcutFile = Path.Combine(allUserStartMenuPath, "Fennotra Software", OldJONASAPP + ".lnk");
-                            var shortcutFilename = Path.Combine(allUserStartMenuPath, "Fennotra Software", NewJONASAPP + ".lnk");
+                            var oldShortcutFile = Path.Combine(allUserStartMenuPath, "Fennotra Software", OldJONASAPP + ".lnk");
+                            var newShortcutFile = Path.Combine(allUserStartMenuPath, "Fennotra Software", NewJONASAPP + ".lnk");
 
-                            if (File.Exists(shortcutFile))
+                            if (File.Exists(oldShortcutFile))
                             {
-                                File.Delete(shortcutFile);
+                                File.Delete(oldShortcutFile);
                             }
-                            if (File.Exists(shortcutFilename))
+                            if (File.Exists(newShortcutFile))
                             {
-                                File.Delete(shortcutFilename);
+                                File.Delete(newShortcutFile);
                             }
                         }
                         catch (Exception ex)
@@ -278,16 +275,16 @@ namespace Uninstall
                         try
                         {
                             _loggerUtility.Log("Remove Desktop Shortcut");
-                            var shortcutFile = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonDesktopDirectory), OldJONASAPP + ".lnk");
-                            var shortcutFilename = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonDesktopDirectory), NewJONASAPP + ".lnk");
+                            var oldShortcutFile = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonDesktopDirectory), OldJONASAPP + ".lnk");
+                            var newShortcutFile = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonDesktopDirectory), NewJONASAPP + ".lnk");
 
-                            if (File.Exists(shortcutFile))
+                            if (File.Exists(oldShortcutFile))
                             {
-                                File.Delete(shortcutFile);
+                                File.Delete(oldShortcutFile);
                             }
-                            if (File.Exists(shortcutFilename))
+                            if (File.Exists(newShortcutFile))
                             {
-                                File.Delete(shortcutFilename);
+                                File.Delete(newShortcutFile);
                             }
                         }
                         catch (Exception ex)
@@ -313,18 +310,18 @@ namespace Uninstall
                                 {
                                     try
                                     {
-                                        var backshortcutFile = Path.Combine(sendToDir, OldJONASAPP + ".lnk");
-                                        var jdAddinshortcutFile = Path.Combine(sendToDir, NewJONASAPP + ".lnk");
+                                        var oldShortcutFile = Path.Combine(sendToDir, OldJONASAPP + ".lnk");
+                                        var newShortcutFile = Path.Combine(sendToDir, NewJONASAPP + ".lnk");
 
-                                        if (File.Exists(backshortcutFile))
+                                        if (File.Exists(oldShortcutFile))
                                         {
-                                            File.Delete(backshortcutFile);
-                                            _loggerUtility.Log("Deleted shortcuts SendTo - Path : " + backshortcutFile);
+                                            File.Delete(oldShortcutFile);
+                                            _loggerUtility.Log("Deleted shortcuts SendTo - Path : " + oldShortcutFile);
                                         }
-                                        if (File.Exists(jdAddinshortcutFile))
+                                        if (File.Exists(newShortcutFile))
                                         {
-                                            File.Delete(jdAddinshortcutFile);
-                                            _loggerUtility.Log("Deleted shortcuts SendTo - Path : " + jdAddinshortcutFile);
+                                            File.Delete(newShortcutFile);
+                                            _loggerUtility.Log("Deleted shortcuts SendTo - Path : " + newShortcutFile);
                                         }
                                     }
                                     catch (Exception ex)
@@ -375,19 +372,19 @@ namespace Uninstall
                         {
                             var shortPath = GetShortPathName(Path.Combine(appDir, "Uninstall.exe"));
 
-                            var args1 =
+                            var selfDeleteArgs =
                                 $"/c \"ping 127.0.0.1 -n 4 > nul & del /s /q \"{shortPath}\"\"";
 
-                            StartProcess("cmd.exe", args1, Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory));
+                            StartProcess("cmd.exe", selfDeleteArgs, Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory));
                         }
                     }
                 }
 
-                UpdateUninstall update = new UpdateUninstall(OldJONASAPP, appDir);
-                update.DeleteAllUninstalls();
+                UpdateUninstall oldUninstall = new UpdateUninstall(OldJONASAPP, appDir);
+                oldUninstall.DeleteAllUninstalls();
 
-                UpdateUninstall update2 = new UpdateUninstall(NewJONASAPP, appDir);
-                update2.DeleteAllUninstalls();
+                UpdateUninstall newUninstall = new UpdateUninstall(NewJONASAPP, appDir);
+                newUninstall.DeleteAllUninstalls();
 
                 var applicationLines = appInfo.Select(p1 => p1.Key + "=" + p1.Value)
                  .OrderBy(p => p).ToList();
@@ -408,12 +405,12 @@ namespace Uninstall
                     List<string> filesToKeep = File.ReadAllLines(listPath).ToList();
                     filesToKeep.AddRange(new[] { "7zDec.exe", "_repository.list" }.Concat(filePaths));
                     List<string> filesToDelete = new List<string>();
-                    foreach (var pathf in Directory.GetFiles(appDir, "*.*", SearchOption.AllDirectories))
+                    foreach (var file in Directory.GetFiles(appDir, "*.*", SearchOption.AllDirectories))
                     {
-                        var relativeFilePath = pathf.Substring(appDir.Length + 1);
+                        var relativeFilePath = file.Substring(appDir.Length + 1);
                         if (!relativeFilePath.StartsWith(@"Logs\") && !filesToKeep.Contains(relativeFilePath))
                         {
-                            filesToDelete.Add(pathf);
+                            filesToDelete.Add(file);
                         }
                     }
 
@@ -423,7 +420,7 @@ namespace Uninstall
                         {
                             File.Delete(Path.Combine(appDir, filePathToDelete));
                         }
-                        catch (Exception ex)
+                        catch (Exception)
                         {
 
                         }
@@ -484,16 +481,16 @@ namespace Uninstall
             GrantFileInfoAccess(new FileInfo(fullPath), fsr);
         }
 
-        private static void GrantFileInfoAccess(FileInfo dInfo, FileSystemRights fsr)
+        private static void GrantFileInfoAccess(FileInfo fInfo, FileSystemRights fsr)
         {
-            var dSecurity = dInfo.GetAccessControl();
+            var fSecurity = fInfo.GetAccessControl();
 
-            dSecurity.AddAccessRule(new FileSystemAccessRule(
+            fSecurity.AddAccessRule(new FileSystemAccessRule(
                                         new SecurityIdentifier(WellKnownSidType.BuiltinUsersSid, null),
                                         fsr,
                                         AccessControlType.Allow));
 
-            dInfo.SetAccessControl(dSecurity);
+            fInfo.SetAccessControl(fSecurity);
         }
 
         private static void StartUpdateExe(string appDir)
