@@ -13,10 +13,10 @@ namespace BelnoLio.AddInRegistry
     /// </summary>
     public class JDAddonInstallHelper
     {
-        private const string BelnoLioAppName = "Fennotra Documents";
+        private const string BelnoLioDisplayName = "Fennotra Documents";
         private const string BelnoLioAddonDirectory = "AddIns";
         private const string OldBelnoLioShortcutFileName = "BelnoLio.lnk";
-        private const string BelnoLiosShortcutFileName = "Fennotra Documents.lnk";
+        private const string BelnoLioShortcutFileName = "Fennotra Documents.lnk";
         #region Office Add-in registry
         /// <summary>
         /// Stops before touching the registry when the product path is null or empty, because every
@@ -95,24 +95,24 @@ namespace BelnoLio.AddInRegistry
         /// </summary>
         protected string GetInstalledOfficeAppPath(OfficeApplication officeApp)
         {
-            string appPath = string.Empty;
+            string exeName = string.Empty;
 
             switch (officeApp)
             {
                 case OfficeApplication.Word:
-                    appPath = "winword.exe";
+                    exeName = "winword.exe";
                     break;
                 case OfficeApplication.Excel:
-                    appPath = "excel.exe";
+                    exeName = "excel.exe";
                     break;
                 case OfficeApplication.Outlook:
-                    appPath = "outlook.exe";
+                    exeName = "outlook.exe";
                     break;
                 default:
                     throw new NotImplementedException();
             }
 
-            return GetMSOfficeAppInstallDirectory(appPath);
+            return GetMSOfficeAppInstallDirectory(exeName);
         }
 
         /// <summary>
@@ -121,7 +121,7 @@ namespace BelnoLio.AddInRegistry
         /// </summary>
         private string GetMSOfficeAppInstallDirectory(string appKey)
         {
-            string appActivationKey = null;
+            string officeAppPath = null;
             string officeAppsKeyPath = @"Software\Microsoft\Windows\CurrentVersion\App Paths\" + appKey;
             try
             {
@@ -130,17 +130,17 @@ namespace BelnoLio.AddInRegistry
                     if (key != null)
                     {
                         // A key without a default value gives null, and the machine hive is tried.
-                        appActivationKey = key.GetValue(string.Empty)?.ToString();
+                        officeAppPath = key.GetValue(string.Empty)?.ToString();
                     }
                 }
 
-                if (String.IsNullOrEmpty(appActivationKey))
+                if (String.IsNullOrEmpty(officeAppPath))
                 {
                     using (RegistryKey key = GetRegistryKey(RegistryHive.LocalMachine, officeAppsKeyPath))
                     {
                         if (key != null)
                         {
-                            appActivationKey = key.GetValue(string.Empty)?.ToString();
+                            officeAppPath = key.GetValue(string.Empty)?.ToString();
                         }
                     }
                 }
@@ -152,7 +152,7 @@ namespace BelnoLio.AddInRegistry
                 throw;
             }
 
-            return appActivationKey;
+            return officeAppPath;
         }
 
         protected bool CreateKey(string appName, string fennotraAddonInstallPath, bool check64bit)
@@ -188,17 +188,17 @@ namespace BelnoLio.AddInRegistry
             {
                 if (key.OpenSubKey(fennotraAddinSubKey) == null)
                 {
-                    RegistryKey pathKey = key.CreateSubKey(fennotraAddinSubKey, RegistryKeyPermissionCheck.ReadWriteSubTree);
+                    RegistryKey addinKey = key.CreateSubKey(fennotraAddinSubKey, RegistryKeyPermissionCheck.ReadWriteSubTree);
 
-                    if (pathKey != null)
+                    if (addinKey != null)
                     {
-                        pathKey.SetValue
+                        addinKey.SetValue
                         (
                             "Description",
                             fennotraAddinSubKey,
                             RegistryValueKind.String
                         );
-                        pathKey.SetValue
+                        addinKey.SetValue
                         (
                             "FriendlyName",
                             fennotraAddinSubKey,
@@ -206,19 +206,19 @@ namespace BelnoLio.AddInRegistry
                         );
                         // LoadBehavior 3 tells Office to load the add-in and to load it at
                         // startup.
-                        pathKey.SetValue
+                        addinKey.SetValue
                         (
                             "LoadBehavior",
                             3,
                             RegistryValueKind.DWord
                         );
-                        pathKey.SetValue
+                        addinKey.SetValue
                         (
                             "Manifest",
                             manifestFilePath,
                             RegistryValueKind.String
                         );
-                        pathKey.Dispose();
+                        addinKey.Dispose();
                         return true;
                     }
                 }
@@ -326,7 +326,7 @@ namespace BelnoLio.AddInRegistry
             {
                 string sendToPath = Environment.GetFolderPath(Environment.SpecialFolder.SendTo);
                 string oldShortcutFilePath = System.IO.Path.Combine(sendToPath, OldBelnoLioShortcutFileName);
-                string newShortcutFilePath = System.IO.Path.Combine(sendToPath, BelnoLiosShortcutFileName);
+                string newShortcutFilePath = System.IO.Path.Combine(sendToPath, BelnoLioShortcutFileName);
 
                 if (File.Exists(oldShortcutFilePath))
                 {
@@ -385,10 +385,9 @@ namespace BelnoLio.AddInRegistry
         {
             string belnoLioPath = GetBelnoLioInstalledPath();
             string sendToPath = Environment.GetFolderPath(Environment.SpecialFolder.SendTo);
-            string fennotraAddOnPath = BelnoLioAddonDirectory;
             string windowFolder = @"Window";
             string exeFileName = "BelnoLio.Window.ContextMenu.exe";
-            string exeFilePath = Path.Combine(belnoLioPath, fennotraAddOnPath, windowFolder, exeFileName);
+            string exeFilePath = Path.Combine(belnoLioPath, BelnoLioAddonDirectory, windowFolder, exeFileName);
 
             RemoveSendToShortcut(); //remove old shortcuts;
             // The shortcut and marker are made only when the context-menu executable exists;
@@ -396,7 +395,7 @@ namespace BelnoLio.AddInRegistry
             if (File.Exists(exeFilePath))
             {
                 //create the shortcut file
-                CreateAppShortcut(BelnoLioAppName, sendToPath, exeFilePath, Path.GetDirectoryName(exeFilePath));
+                CreateAppShortcut(BelnoLioDisplayName, sendToPath, exeFilePath, Path.GetDirectoryName(exeFilePath));
                 Console.WriteLine($"Created shortcuts SendTo - Path : {sendToPath}");
 
                 try
@@ -440,7 +439,7 @@ namespace BelnoLio.AddInRegistry
             IWshShortcut shortcut = wshShell.CreateShortcut(shortcutLocation) as IWshShortcut;
 
             shortcut.IconLocation = targetFileLocation;
-            shortcut.Description = BelnoLioAppName;
+            shortcut.Description = BelnoLioDisplayName;
             shortcut.TargetPath = targetFileLocation;
             shortcut.WorkingDirectory = installDir;
             // WshShortcut WindowStyle 3 starts the target maximized.
