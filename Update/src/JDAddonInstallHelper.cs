@@ -116,10 +116,9 @@ namespace Update
 
         private void CreateSendToShortcut(string installationFolder)
         {
-            const string containingDir = "AddIns";
             const string subDir = "Window";
             string filename = "BelnoLio.Window.ContextMenu.exe";
-            var executablePath = Path.Combine(installationFolder, containingDir, subDir, filename);
+            var executablePath = Path.Combine(installationFolder, BelnoLioAddonDirectory, subDir, filename);
             if (File.Exists(executablePath))
             {
                 string commonDesktopDir = Environment.GetFolderPath(Environment.SpecialFolder.CommonDesktopDirectory);
@@ -129,8 +128,7 @@ namespace Update
                     string usersDir = commonDesktopDir.Substring(0, commonDesktopDir.IndexOf("Public"));
 
                     var sendToPathInUserProfile = @"AppData\Roaming\Microsoft\Windows\SendTo";
-                    Func<string, string> createSubDirs = userDir => Path.Combine(userDir, sendToPathInUserProfile);
-                    var sendToDirs = Directory.EnumerateDirectories(usersDir).Select(createSubDirs)
+                    var sendToDirs = Directory.EnumerateDirectories(usersDir).Select(userDir => Path.Combine(userDir, sendToPathInUserProfile))
                         .Where(sendToDir => Directory.Exists(sendToDir))
                         .ToList();
 
@@ -173,19 +171,19 @@ namespace Update
 
             IWshRuntimeLibrary.WshShell wsh = new IWshRuntimeLibrary.WshShell();
 
-            var obj = wsh.CreateShortcut(shortcutLinkFile) as IWshRuntimeLibrary.IWshShortcut;
+            var shortcut = wsh.CreateShortcut(shortcutLinkFile) as IWshRuntimeLibrary.IWshShortcut;
 
             //Icon
-            obj.IconLocation = targetFileLocation;
+            shortcut.IconLocation = targetFileLocation;
             //Name
-            obj.Description = JONASAPP;
+            shortcut.Description = JONASAPP;
             //where the shortcut should point to
-            obj.TargetPath = targetFileLocation;
+            shortcut.TargetPath = targetFileLocation;
             //Working Directory
-            obj.WorkingDirectory = installDir;
+            shortcut.WorkingDirectory = installDir;
             // WindowStyle = 3 for maximised
-            obj.WindowStyle = 3;
-            obj.Save();
+            shortcut.WindowStyle = 3;
+            shortcut.Save();
         }
 
         /// <summary>
@@ -285,8 +283,8 @@ namespace Update
             }
             if (addinSubKey != null)
             {
-                var subUserKey = addinSubKey.OpenSubKey(fennotraAddinSubKey);
-                if (subUserKey == null)
+                var existingKey = addinSubKey.OpenSubKey(fennotraAddinSubKey);
+                if (existingKey == null)
                 {
                     using (var registryKey = addinSubKey.CreateSubKey(fennotraAddinSubKey, RegistryKeyPermissionCheck.ReadWriteSubTree))
                     {
@@ -300,7 +298,7 @@ namespace Update
                         }
                     }
                 }
-                subUserKey?.Dispose();
+                existingKey?.Dispose();
                 addinSubKey.Dispose();
             }
             return resultStatus;
@@ -387,11 +385,11 @@ namespace Update
 
         protected static string GetOfficeApplicationPlatform()
         {
-            using (var registryValue = GetRegistryKey(RegistryHive.LocalMachine, @"SOFTWARE\Microsoft\Office\ClickToRun\Configuration"))
+            using (var key = GetRegistryKey(RegistryHive.LocalMachine, @"SOFTWARE\Microsoft\Office\ClickToRun\Configuration"))
             {
-                if (registryValue != null)
+                if (key != null)
                 {
-                    var platformValue = registryValue.GetValue("Platform");
+                    var platformValue = key.GetValue("Platform");
                     if (platformValue != null)
                     {
                         return platformValue.ToString();
@@ -442,10 +440,10 @@ namespace Update
                     var splitIndex = selectedLine.IndexOf('=');
                     if (splitIndex > 0)
                     {
-                        var tempResult = selectedLine.Substring(splitIndex + 1).Trim();
-                        if (!string.IsNullOrEmpty(tempResult))
+                        var path = selectedLine.Substring(splitIndex + 1).Trim();
+                        if (!string.IsNullOrEmpty(path))
                         {
-                            return tempResult;
+                            return path;
                         }
                     }
                 }
