@@ -77,13 +77,10 @@ namespace Update
 
             TmpDir = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "~JD~Tmp");
 
-            LocalRepoList = new List<string>();
-
-
             string appCfg = System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Fennotra Software\\Applications.cfg");
 
             // locate the install folder through the Applications.cfg file
-            if (File.Exists(appCfg) && File.Exists(appCfg))
+            if (File.Exists(appCfg))
             {
                 foreach (string line in File.ReadAllLines(appCfg))
                 {
@@ -125,15 +122,14 @@ namespace Update
             }
 
             // initialize repository downloads page
-            UpdtControl1 uc1 = (UpdtControl1)MainGrid.Children.Cast<UIElement>().First(elem => elem is UpdtControl1);
-            uc1.Init(this);
+            updtControl1.Init(this);
             DoEvents();
 
             // retreive repo list file from web
-            ServerRepoList = uc1.GetServerRepoList();
+            ServerRepoList = updtControl1.GetServerRepoList();
 
             // enable Next button if version info obtained succefully or false antherwise.
-            bool success = uc1.SetServerVersion();
+            bool success = updtControl1.SetServerVersion();
             btnNext.IsEnabled = success;
             DoEvents();
 
@@ -213,10 +209,9 @@ namespace Update
 
         private void NextStep()
         {
-            Label lbl_Header = (Label)MainGrid.FindName("lblHeader");
             updtControl1.Visibility = Visibility.Collapsed;
             updtControl2.Visibility = Visibility.Visible;
-            lbl_Header.Content = $"Updating {APPLICAION}";
+            lblHeader.Content = $"Updating {APPLICAION}";
 
 
             btnNext.IsEnabled = false;
@@ -278,7 +273,7 @@ namespace Update
             updtControl2.Visibility = Visibility.Collapsed;
             updtControl1.Visibility = Visibility.Visible;
 
-            lbl_Header.Content = "Completing Updates";
+            lblHeader.Content = "Completing Updates";
 
             if (updateSuccussfull)
             {
@@ -294,35 +289,31 @@ namespace Update
 
                 // tell user to press finish
                 _loggerUtility.Log("( updateSuccessfull - NextStep) ->");
-                UpdtControl1 uc1 = updtControl1;
-                uc1.lblText1.Content = $"Click Finish to exit the BelnoLio Wizard.";
-                uc1.lblText2.Content = "";
-                uc1.lblText3.Content = "";
+                updtControl1.lblText1.Content = $"Click Finish to exit the BelnoLio Wizard.";
+                updtControl1.lblText2.Content = "";
+                updtControl1.lblText3.Content = "";
                 // button finish: Close()
 
                 // update Version in uninstaller.
                 var verKey = "Version:";
                 var verLine = File.ReadAllLines(repoFile).FirstOrDefault(line => line.StartsWith(verKey));
-                var DispName = "Fennotra Documents";
                 var version = verLine.Trim().Substring(verKey.Length);
-                _loggerUtility.Log("( updateSuccessfull  UpdateUninstall- NextStep) ->" + DispName);
-                var updateUninstall = new UpdateUninstall(DispName, AppDir);
+                _loggerUtility.Log("( updateSuccessfull  UpdateUninstall- NextStep) ->" + DISPLAY_NAME);
+                var updateUninstall = new UpdateUninstall(DISPLAY_NAME, AppDir);
                 updateUninstall.DeleteAllUninstalls();
                 updateUninstall.UpdateVersion(version);
-                _loggerUtility.Log("( comppleted updateSuccessfull  UpdateUninstall- NextStep) ->" + DispName);
+                _loggerUtility.Log("( comppleted updateSuccessfull  UpdateUninstall- NextStep) ->" + DISPLAY_NAME);
 
                 InstallShortucts();
             }
             else
             {
-                UpdtControl1 uc1 = updtControl1;
-                uc1.lblText1.Content = $"Click Finish to exit the BelnoLio Wizard.";
-                uc1.lblText2.Content = $"Update was not successful.";
-                uc1.lblText3.Content = " Please see log in installation folder and/or try update again.";
+                updtControl1.lblText1.Content = $"Click Finish to exit the BelnoLio Wizard.";
+                updtControl1.lblText2.Content = $"Update was not successful.";
+                updtControl1.lblText3.Content = " Please see log in installation folder and/or try update again.";
                 // button finish: Close()
             }
-            Button btn_Close = (Button)MainGrid.FindName("btnClose");
-            btn_Close.Content = "Finish";
+            btnClose.Content = "Finish";
             btnNext.Visibility = Visibility.Collapsed;
 
             // if auto update => close
@@ -393,8 +384,6 @@ namespace Update
 
         private void StartProcess(string cmd, string args, string workingDir)
         {
-            StringBuilder sb = new StringBuilder();
-
             Process process = new Process();
             process.StartInfo.CreateNoWindow = true;
             process.StartInfo.UseShellExecute = false;

@@ -23,7 +23,6 @@ namespace Update
         public void Init(MainWindow mw)
         {
             _mw = mw;
-            string appDir = mw.AppDir;
             try
             {
                 string line = mw.LocalRepoList.FirstOrDefault(l => l.StartsWith(verKey)).Trim();
@@ -55,7 +54,7 @@ namespace Update
             string repoEnv = System.Environment.GetEnvironmentVariable("FennotraRepo");
             try
             {
-                string customApi = Environment.GetEnvironmentVariable($"{API_VARIABLE}");
+                string customApi = Environment.GetEnvironmentVariable(API_VARIABLE);
                 var webApi = String.IsNullOrEmpty(customApi) ? Properties.Settings.Default.WEB_API + "/GetAppRepo" : customApi + "/GetAppRepo";
                 string json = $"{{\"app\":\"JD\",\"mode\":\"{repoEnv}\",\"token\":\"YOUR_API_TOKEN\"}}";
                 using (WebClient wc = new WebClient())

@@ -178,8 +178,8 @@ namespace Update
                             isSuccusfull = false;
                             for (int i = 0; i < mw.ServerRepoList.Length; i++)
                             {
-                                var rpObjJz = Path.GetFileName(pDir);
-                                if (mw.ServerRepoList[i].StartsWith($"{rpObjJz}.jz|"))
+                                var packageName = Path.GetFileName(pDir);
+                                if (mw.ServerRepoList[i].StartsWith($"{packageName}.jz|"))
                                 {
                                     mw.ServerRepoList[i] = "";
                                 }
@@ -219,8 +219,8 @@ namespace Update
 
                                 for (int i = 0; i < mw.ServerRepoList.Length; i++)
                                 {
-                                    var rpObjJz = Path.GetFileName(pDir);
-                                    if (mw.ServerRepoList[i].StartsWith($"{rpObjJz}.jz|"))
+                                    var packageName = Path.GetFileName(pDir);
+                                    if (mw.ServerRepoList[i].StartsWith($"{packageName}.jz|"))
                                     {
                                         mw.ServerRepoList[i] = "";
                                     }
@@ -297,21 +297,21 @@ namespace Update
 
         private void GrantFileAccess(string fullPath, FileSystemRights fsr)
         {
-            FileInfo dInfo = new FileInfo(fullPath);
-            GrantFileInfoAccess(dInfo, fsr);
+            FileInfo fInfo = new FileInfo(fullPath);
+            GrantFileInfoAccess(fInfo, fsr);
         }
 
-        private void GrantFileInfoAccess(FileInfo dInfo, FileSystemRights fsr)
+        private void GrantFileInfoAccess(FileInfo fInfo, FileSystemRights fsr)
         {
-            var dSecurity = dInfo.GetAccessControl();
-            dSecurity.AddAccessRule(new FileSystemAccessRule(
+            var fSecurity = fInfo.GetAccessControl();
+            fSecurity.AddAccessRule(new FileSystemAccessRule(
                 new SecurityIdentifier(WellKnownSidType.BuiltinUsersSid, null), fsr,
 
                 AccessControlType.Allow));
 
 
 
-            dInfo.SetAccessControl(dSecurity);
+            fInfo.SetAccessControl(fSecurity);
 
         }
 
